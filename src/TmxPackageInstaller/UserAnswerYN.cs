@@ -1,0 +1,12 @@
+namespace TmxPackageInstaller
+{
+    public enum UserAnswerYN
+    {
+        Undefined,
+        Yes,
+        No,
+        Cancel
+    }
+
+    public delegate UserAnswerYN UserPromptEventYN(string message);
+}
