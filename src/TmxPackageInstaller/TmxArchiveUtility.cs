@@ -283,7 +283,7 @@ namespace TmxPackageInstaller
                         {
                             // Call RepTool to Convert Library Project File (*.tml) to Compiled Library (*.library)
                             MsgLog?.Invoke(MsgCategory.Progress_Level1, string.Format("Creating PLC library \"{0}\"", libCompPath));
-                            if (CallRepTool(convLibArgs) == ReturnCodes.Error_RepTool)
+                            if (CallRepTool(convLibArgs) != ReturnCodes.Success)
                             {
                                 return ReturnCodes.Error_CreatePlcLib;
                             }
@@ -293,7 +293,7 @@ namespace TmxPackageInstaller
                         {
                             // Call RepTool to Install Compiled Library (*.library)
                             MsgLog?.Invoke(MsgCategory.Progress_Level1, string.Format("Installing PLC library \"{0}\"", libCompPath));
-                            if (CallRepTool(instLibArgs) == ReturnCodes.Error_RepTool)
+                            if (CallRepTool(instLibArgs) != ReturnCodes.Success)
                             {
                                 return ReturnCodes.Error_InstallPlcLib;
                             }

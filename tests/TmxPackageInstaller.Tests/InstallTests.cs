@@ -84,6 +84,24 @@ namespace TmxPackageInstaller.Tests
 		}
 
 		[Fact]
+		public void MissingRepToolStopsTheInstallation()
+		{
+			File.Move(TwinCatStandIn.RepTool, TwinCatStandIn.RepTool + ".away");
+			try
+			{
+				var (code, output) = installer.Run("/plcLib:create", "package.zip", "/noprompt");
+
+				Assert.Equal(0x83, code);
+				Assert.Contains("RepTool.exe", output);
+				Assert.False(File.Exists(Lib("MyLib.library")));
+			}
+			finally
+			{
+				File.Move(TwinCatStandIn.RepTool + ".away", TwinCatStandIn.RepTool);
+			}
+		}
+
+		[Fact]
 		public void ExistingInstallationFolderIsSkippedOverwrittenOrCancelledAsAnswered()
 		{
 			string[] markers = { Lib("marker"), Path.Combine(tc, "CustomConfig/Modules/MyModule/marker") };
