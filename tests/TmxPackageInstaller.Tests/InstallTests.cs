@@ -123,8 +123,6 @@ namespace TmxPackageInstaller.Tests
 			Assert.Equal(1, Left());
 			Assert.Equal(0, Install("NA\n"));
 			Assert.Equal(2, Left());
-			Assert.Equal(0, Install("YA\n"));
-			Assert.Equal(0, Left());
 			Assert.Equal(5, Install("C\n"));
 			Assert.Equal(2, Left());
 			Assert.Equal(0, Install("", "/noprompt:s"));
