@@ -159,6 +159,7 @@ namespace TmxPackageInstaller
                 catch (Exception ex)
                 {
                     MsgLog?.Invoke(MsgCategory.Error, string.Format("Error adding archive to self extracting package '{0}': {1}", outputFile, ex.Message));
+                    retVal = ReturnCodes.Error_CreateExe;
                 }
 
                 if (stream != null)
@@ -174,9 +175,12 @@ namespace TmxPackageInstaller
 
             outStream.Close();
 
-            MsgLog?.Invoke(MsgCategory.Progress_Level1, string.Format("TwinCAT Module installer was created successfully: \"{0}\"", outputFile));
+            if (retVal == ReturnCodes.Success)
+            {
+                MsgLog?.Invoke(MsgCategory.Progress_Level1, string.Format("TwinCAT Module installer was created successfully: \"{0}\"", outputFile));
+            }
 
-            return ReturnCodes.Success;
+            return retVal;
         }
 
         #endregion

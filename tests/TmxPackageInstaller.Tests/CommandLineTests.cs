@@ -67,6 +67,21 @@ namespace TmxPackageInstaller.Tests
 		}
 
 		[Fact]
+		public void CreateSetupExeFailsWhenTheArchiveCannotBeWritten()
+		{
+			installer.MakePackages();
+			byte[] noise = new byte[64 * 1024];
+			new Random(1).NextBytes(noise);
+			File.WriteAllBytes(installer.PathOf("pkgs/MyModule/RT/x64/MyModule.sys"), noise);
+			installer.FileSizeLimit = new FileInfo(Installer.Exe).Length / 1024 + 8;
+
+			var (code, output) = installer.Run("/create:setup.exe", "pkgs", "/noprompt");
+
+			Assert.Equal(0x60, code);
+			Assert.DoesNotContain("created successfully", output);
+		}
+
+		[Fact]
 		public void LogFileGetsTheMessagesWithTimestamps()
 		{
 			installer.MakePackages();

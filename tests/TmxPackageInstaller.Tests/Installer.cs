@@ -14,6 +14,9 @@ namespace TmxPackageInstaller.Tests
 		/// <summary>Mono's registry folder (MONO_REGISTRY_PATH); empty unless it names a TwinCAT stand-in</summary>
 		public string Registry;
 
+		/// <summary>Largest file, in KiB, that the program may write (ulimit -f); no limit if null</summary>
+		public long? FileSizeLimit;
+
 		public Installer()
 		{
 			Registry = Path.Combine(Dir, "registry");
@@ -31,7 +34,13 @@ namespace TmxPackageInstaller.Tests
 
 		public (int Code, string Output) RunExe(string exe, string input, params string[] args)
 		{
-			var psi = new ProcessStartInfo("mono") { WorkingDirectory = Dir, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+			var psi = new ProcessStartInfo(FileSizeLimit == null ? "mono" : "bash") { WorkingDirectory = Dir, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+			if (FileSizeLimit != null)
+			{
+				psi.ArgumentList.Add("-c");
+				psi.ArgumentList.Add("trap '' XFSZ; ulimit -f " + FileSizeLimit + "; exec mono \"$@\"");
+				psi.ArgumentList.Add("mono");
+			}
 			psi.ArgumentList.Add(exe);
 			foreach (string arg in args)
 			{

@@ -282,7 +282,7 @@ namespace TmxPackageInstaller
 								try
 								{
 									ret = updater.CreateSelfExtractor(inputArchives, archiveToCreate, exePath, _ToConfigDir, _DefaultPlcLibMode);
-									UserConfirmation("Setup file was created successfully!");
+									UserConfirmation(ret == ReturnCodes.Success ? "Setup file was created successfully!" : "");
 								}
 								catch (Exception ex)
 								{
