@@ -318,7 +318,7 @@ namespace TmxPackageInstaller
             }
 
             System.Diagnostics.FileVersionInfo repToolVerInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(repToolPath);
-            if (repToolVerInfo.FileMajorPart < 3 || repToolVerInfo.FileMinorPart < 5 || repToolVerInfo.FileBuildPart < 13)
+            if (new Version(repToolVerInfo.FileMajorPart, repToolVerInfo.FileMinorPart, repToolVerInfo.FileBuildPart) < new Version(3, 5, 13))
             {
                 MsgLog?.Invoke(MsgCategory.Error, string.Format("PLC library creation and installation is not supported by the installed TwinCAT version. At least TwinCAT 3.1.4024.0 is required. Please update TwinCAT or disable this function via command line argument '/plcLib:skip'."));
                 return ReturnCodes.Error_RepToolWrongVersion;

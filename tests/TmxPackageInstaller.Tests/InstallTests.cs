@@ -102,6 +102,30 @@ namespace TmxPackageInstaller.Tests
 		}
 
 		[Fact]
+		public void NewerRepToolIsAccepted()
+		{
+			string build = installer.PathOf("reptool-3.6");
+			using (var p = System.Diagnostics.Process.Start("dotnet", new[] { "build", Path.Combine(Installer.Root, "stubs/RepTool/RepTool.csproj"), "-v", "q", "-p:FileVersion=3.6.0.0", "-o", build }))
+			{
+				p.WaitForExit();
+			}
+			File.Move(TwinCatStandIn.RepTool, TwinCatStandIn.RepTool + ".away");
+			try
+			{
+				File.Copy(Path.Combine(build, "RepTool.exe"), TwinCatStandIn.RepTool);
+
+				var (code, _) = installer.Run("/plcLib:create", "package.zip", "/noprompt");
+
+				Assert.Equal(0, code);
+				Assert.True(File.Exists(Lib("MyLib.library")));
+			}
+			finally
+			{
+				File.Move(TwinCatStandIn.RepTool + ".away", TwinCatStandIn.RepTool, true);
+			}
+		}
+
+		[Fact]
 		public void ExistingInstallationFolderIsSkippedOverwrittenOrCancelledAsAnswered()
 		{
 			string[] markers = { Lib("marker"), Path.Combine(tc, "CustomConfig/Modules/MyModule/marker") };
