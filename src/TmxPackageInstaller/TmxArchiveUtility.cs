@@ -216,12 +216,12 @@ namespace TmxPackageInstaller
                     {
                         if (Directory.Exists(pkgInfo.DstFolder))
                         {
-                            UserAnswerYN routineAnsw = UserAnswerYN.Yes;
+                            UserAnswerYN userAnswer = UserAnswerYN.Yes;
                             if (UserQuestion != null)
                             {
-                                routineAnsw = UserQuestion(string.Format("Installation folder does already exist. Overwrite?", pkgInfo.DstFolder));
+                                userAnswer = UserQuestion(string.Format("Installation folder does already exist. Overwrite?", pkgInfo.DstFolder));
                             }
-                            switch (routineAnsw)
+                            switch (userAnswer)
                             {
                                 case UserAnswerYN.Yes:
                                     MsgLog?.Invoke(MsgCategory.Progress_Level2, string.Format("Clearing installation folder"));
