@@ -204,7 +204,6 @@ namespace TmxPackageInstaller
         {
             foreach (var tmxInfo in tmxArchInfo.TmxPackages)
             {
-                string libKey = tmxInfo.Key;
                 TmxPkgInfo pkgInfo = tmxInfo.Value;
 
                 List<string> installedFiles = new List<string>();
@@ -657,7 +656,6 @@ namespace TmxPackageInstaller
                 }
             }
 
-            long posInitial = -1;
             if (posLastStopByte >= 0)
             {
                 stream.Position = posFirstStrtByte;
@@ -670,10 +668,6 @@ namespace TmxPackageInstaller
                 header = "";
             }
 
-            if (posInitial >= 0)
-            {
-                stream.Position = posInitial;
-            }
             return (posLastStopByte >= 0);
         }
 
